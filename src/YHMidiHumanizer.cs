@@ -51,7 +51,7 @@ namespace YHMidiHumanizer
 
     static class InstrumentPart
     {
-        public const int LEAD = 0, BASS = 1, GUITAR = 2, KEYS = 3, PAD = 4;
+        public const int Lead = 0, Bass = 1, Guitar = 2, Piano = 3, Pad = 4;
         public static readonly string[] Names = { "lead", "bass", "guitar", "keys", "pad" };
     }
 
@@ -68,10 +68,10 @@ namespace YHMidiHumanizer
 
     static class DrumClass
     {
-        public const int NONE = 0, KICK = 1, SNARE = 2, TOM = 3, HAT = 4, HATOPEN = 5,
-            PEDAL = 6, CRASH = 7, RIDE = 8, BELL = 9;
-        public static readonly string[] Names = { "other", "kick", "snare", "tom", "hat", "hat-open",
-            "hat-pedal", "crash", "ride", "bell" };
+        public const int Misc = 0, Kick = 1, Snare = 2, Tom = 3, Hat = 4, Chime = 5,
+            Tamb = 6, Crash = 7, Clap = 8, Ghost = 9;
+        public static readonly string[] Names = { "other", "kick", "snare", "tom", "hat", "chime",
+            "tamb", "crash", "clap", "ghost" };
     }
 
     // Small deterministic generator.
