@@ -14,7 +14,7 @@ namespace YHMidiHumanizer
 
         public FileItem(string path)
         {
-            Path = path;
+            Path = System.IO.Path.GetFullPath(path);
             Name = System.IO.Path.GetFileName(path);
         }
     }
@@ -64,6 +64,29 @@ namespace YHMidiHumanizer
             Humanize.Cursor = Cursors.Hand;
 
             Controls.AddRange(new Control[] { Queue, Velocity, Timing, Channel, Parts, Humanize, Leds, Report });
+
+            Queue.AddRequested += delegate { Browse(); };
+            Queue.RemoveRequested += delegate { Queue.Items.RemoveAll(it => it.Selected); Queue.Changed(); };
+            Queue.ClearRequested += delegate { Queue.Items.Clear(); Queue.Changed(); };
+            foreach (Control c in new Control[] { this, Queue })
+            {
+                c.AllowDrop = true;
+                c.DragEnter += (s, e) => e.Effect = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
+                c.DragDrop += (s, e) => AddFiles((string[])e.Data.GetData(DataFormats.FileDrop));
+            }
+            AddFiles(args);
+        }
+
+        void AddFiles(string[] paths)
+        {
+            foreach (string p in paths) Queue.Items.Add(new FileItem(p));
+            Queue.Changed();
+        }
+
+        void Browse()
+        {
+            using (OpenFileDialog d = new OpenFileDialog { Filter = "MIDI files (*.mid;*.midi)|*.mid;*.midi", Multiselect = true })
+                if (d.ShowDialog(this) == DialogResult.OK) AddFiles(d.FileNames);
         }
 
         // The General MIDI drum notes by class; every other note is 0, left alone.
