@@ -1,6 +1,8 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace YHMidiHumanizer
@@ -30,6 +32,7 @@ namespace YHMidiHumanizer
         internal readonly Button Humanize = new Button();
         internal readonly LedProgress Leds = new LedProgress();
         internal readonly ReportView Report = new ReportView();
+        bool running;
 
         public MainForm(string[] args)
         {
@@ -74,7 +77,53 @@ namespace YHMidiHumanizer
                 c.DragEnter += (s, e) => e.Effect = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
                 c.DragDrop += (s, e) => AddFiles((string[])e.Data.GetData(DataFormats.FileDrop));
             }
+            Humanize.Click += delegate { Run(); };
             AddFiles(args);
+        }
+
+        // Runs every queued file through the engine with the window's settings, one after another
+        // off the UI thread; each outcome is shown on the UI thread as it comes.
+        void Run()
+        {
+            if (running) return;
+            running = true;
+            Options o = new Options();
+            o.Vel = Velocity.Value / 100.0;
+            o.Time = Timing.Value / 100.0;
+            o.Channel = Channel.SelectedIndex == 0 ? -1 : Channel.SelectedIndex == 1 ? -2 : Channel.SelectedIndex - 2;
+            o.Parts = Parts.SelectedIndex;
+            int[] map = KitMap();
+            FileItem[] items = Queue.Items.ToArray();
+            Leds.Value = 0;
+            ThreadPool.QueueUserWorkItem(delegate
+            {
+                for (int i = 0; i < items.Length; i++)
+                {
+                    FileItem it = items[i];
+                    BeginInvoke((MethodInvoker)delegate { it.State = 1; it.Detail = null; Queue.Changed(); });
+                    Result r = null;
+                    string err = null;
+                    try { r = Humanizer.Process(it.Path, o, map); }
+                    catch (Exception ex) { err = ex.Message; }
+                    float done = (i + 1f) / items.Length;
+                    BeginInvoke((MethodInvoker)delegate
+                    {
+                        if (err == null)
+                        {
+                            it.State = 2; it.OutPath = r.OutPath; it.Detail = "→ " + Path.GetFileName(r.OutPath);
+                            Report.AddReport(r.Report);
+                        }
+                        else
+                        {
+                            it.State = 3; it.OutPath = null; it.Detail = err;
+                            Report.AddFailure(it.Name, err);
+                        }
+                        Leds.Value = done;
+                        Queue.Changed();
+                    });
+                }
+                BeginInvoke((MethodInvoker)delegate { running = false; });
+            });
         }
 
         void AddFiles(string[] paths)

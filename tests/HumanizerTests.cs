@@ -52,6 +52,27 @@ namespace YHMidiHumanizer.Tests
         }
 
         [Fact]
+        public void EveryKitClassOfTheMapIsTreatedAndNamedInTheReport()
+        {
+            // note -> report name; each class gets its own velocity, so its line names its tier.
+            var classes = new[] { Tuple.Create(37, "ghost"), Tuple.Create(39, "clap"), Tuple.Create(45, "tom"), Tuple.Create(49, "crash"),
+                Tuple.Create(51, "chime"), Tuple.Create(54, "tamb"), Tuple.Create(36, "kick"), Tuple.Create(42, "hat") };
+            Track kit = new Track();
+            for (int i = 0; i < classes.Length; i++)
+                for (int k = 0; k < 8; k++) kit.Note(k * 960 + i * 60, 9, classes[i].Item1, 40 + i * 10);
+            string input = Track.Write(dir, "kit.mid", Track.File(480, kit.Note(0, 9, 80, 64)));
+
+            Result r = Humanizer.Process(input, new Options(), MainForm.KitMap());
+
+            for (int i = 0; i < classes.Length; i++)
+                Assert.Matches("(?m)^  " + classes[i].Item2 + " +8  tiers " + (40 + i * 10) + " ", r.Report);
+            var pairs = Pair(Track.NoteOns(input), Track.NoteOns(r.OutPath));
+            Assert.All(classes, c => Assert.Contains(pairs, p => p.Item1[2] == c.Item1 && p.Item1[3] != p.Item2[3]));
+            Assert.Contains("untouched (not in kit map): note 80 x1", r.Report);
+            Assert.Contains(pairs, p => p.Item1[2] == 80 && p.Item1[3] == p.Item2[3]);
+        }
+
+        [Fact]
         public void AmountsAtZeroLeaveEveryNoteWhereItWas()
         {
             string input = Track.Write(dir, "still.mid", Track.File(480, Track.Kit(9, 480), Track.Line(1, 480, 60)));

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -68,6 +69,79 @@ namespace YHMidiHumanizer.Tests
                 Assert.Equal(0, p.ExitCode);
                 Assert.Equal("\"" + folder + "\"", p.StartInfo.Arguments);
             }
+        }
+
+        // Presses HUMANIZE (twice: the second press falls while the run goes) and pumps the window's
+        // messages until the LEDs show every file done.
+        static void Humanize(MainForm f)
+        {
+            f.Humanize.PerformClick();
+            f.Humanize.PerformClick();
+            for (int t = 0; t < 1000 && f.Leds.Value < 1; t++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            Application.DoEvents();
+        }
+
+        [Fact]
+        public void HumanizeRunsEachQueuedFileAndReportsIt()
+        {
+            string dir = Track.TempDir();
+            string song = Track.Write(dir, "song.mid", Track.File(480, Track.Kit(9, 480), Track.Line(1, 480, 40)));
+            string junk = Track.Write(dir, "junk.mid", new byte[40]);
+            using (MainForm f = new MainForm(new[] { song, junk }))
+            {
+                f.Show();
+                Humanize(f);
+
+                FileItem done = f.Queue.Items[0], failed = f.Queue.Items[1];
+                Assert.Equal(2, done.State);
+                Assert.Equal(Path.Combine(dir, "song_humanized.mid"), done.OutPath);
+                Assert.True(File.Exists(done.OutPath));
+                Assert.Contains("song_humanized.mid", done.Detail);
+                Assert.Equal(3, failed.State);
+                Assert.Equal("not a Standard MIDI file", failed.Detail);
+                string report = f.Report.AllText();
+                Assert.Single(report.Split('\n'), l => l.StartsWith("song.mid  ->  song_humanized.mid"));
+                Assert.Contains("kit on ch 10", report);
+                Assert.Contains("junk.mid" + Environment.NewLine + "  FAILED: not a Standard MIDI file", report);
+                Assert.Equal(1f, f.Leds.Value);
+            }
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void TheWindowsSettingsReachTheEngine()
+        {
+            string dir = Track.TempDir();
+            string song = Track.Write(dir, "song.mid", Track.File(480, Track.Kit(9, 480), Track.Line(1, 480, 40)));
+            string melodic = Track.Write(dir, "melodic.mid", Track.File(480, Track.Line(1, 480, 60)));
+            using (MainForm f = new MainForm(new[] { song, melodic }))
+            {
+                f.Show();
+                f.Velocity.Value = 0;
+                f.Parts.SelectedIndex = 1;             // Kit only
+                Humanize(f);
+
+                Assert.Contains("(velocity off)", f.Report.AllText());
+                Assert.DoesNotContain("bass ch2", f.Report.AllText());
+                Assert.Equal(3, f.Queue.Items[1].State);
+                Assert.Equal("no kit found - pick its channel under Channel", f.Queue.Items[1].Detail);
+
+                f.Report.Clear();
+                f.Queue.Items.RemoveAt(1);
+                f.Channel.SelectedIndex = 1;           // None
+                f.Parts.SelectedIndex = 0;
+                f.Timing.Value = 0;
+                Humanize(f);
+
+                Assert.Contains("no kit", f.Report.AllText());
+                Assert.Contains("bass ch2", f.Report.AllText());
+                Assert.Contains("timing off", f.Report.AllText());
+            }
+            Directory.Delete(dir, true);
         }
     }
 }
