@@ -995,7 +995,7 @@ namespace YHMidiHumanizer
                 foreach (DNote d in seq)
                 {
                     // One pocket value is drawn for each chord, so chord notes share their offset.
-                    if (d.ChordIdx == 0 || d.Tick - cTick > Tol) { chordOff = po.Next(); cTick = d.Tick; }
+                    if (cTick == long.MinValue || d.Tick - cTick > Tol) { chordOff = po.Next(); cTick = d.Tick; }
                     double off;
                     switch (d.Role)
                     {

@@ -70,6 +70,7 @@ internal class Knob : Painted {
     protected override void OnGotFocus(EventArgs e) { Invalidate(); base.OnGotFocus(e); }
     protected override void OnLostFocus(EventArgs e) { Invalidate(); base.OnLostFocus(e); }
     protected override void OnEnabledChanged(EventArgs e) { Invalidate(); base.OnEnabledChanged(e); }
+    protected override void Dispose(bool disposing) { if (disposing) { anim.Dispose(); cap?.Dispose(); } base.Dispose(disposing); }
     /// <summary>
     /// Without this, arrows, Home and End would move focus instead of reaching OnKeyDown.
     /// </summary>

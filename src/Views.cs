@@ -181,7 +181,7 @@ namespace YHMidiHumanizer {
         if (!Items[i].Selected) { SelectOnly(i); anchor = i; }
       }
       else if (ctrl) { Items[i].Selected = !Items[i].Selected; anchor = i; }
-      else if (shift && anchor >= 0) {
+      else if (shift && anchor >= 0 && anchor < Items.Count) {
         SelectOnly(-1);
         for (int k = Math.Min(anchor, i); k <= Math.Max(anchor, i); k++) Items[k].Selected = true;
       }

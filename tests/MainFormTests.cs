@@ -46,10 +46,27 @@ namespace YHMidiHumanizer.Tests
                 Assert.Equal(new[] { "a.mid", "b.mid", "c.mid" }, f.Queue.Items.Select(i => i.Name));
                 Assert.Equal(Path.GetFullPath("a.mid"), f.Queue.Items[0].Path);
 
+                MethodInfo keyDown = typeof(QueueView).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance);
                 f.Queue.Items[1].Selected = true;
-                typeof(QueueView).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(f.Queue, new object[] { new KeyEventArgs(Keys.Delete) });
+                keyDown.Invoke(f.Queue, new object[] { new KeyEventArgs(Keys.Delete) });
                 Assert.Equal(new[] { "a.mid", "c.mid" }, f.Queue.Items.Select(i => i.Name));
+
+                // The last row, once removed, leaves the shift anchor past the end: a shift-click
+                // on the first row then selects that row alone. Mono keeps the keys held in its
+                // X11 driver, so Shift is held there.
+                keyDown.Invoke(f.Queue, new object[] { new KeyEventArgs(Keys.Down) });
+                keyDown.Invoke(f.Queue, new object[] { new KeyEventArgs(Keys.Down) });
+                keyDown.Invoke(f.Queue, new object[] { new KeyEventArgs(Keys.Delete) });
+                object keyboard = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11").GetField("Keyboard", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                byte[] held = (byte[])keyboard.GetType().GetField("key_state_table", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(keyboard);
+                held[(int)Keys.ShiftKey] = 0x80;
+                try
+                {
+                    typeof(QueueView).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(f.Queue, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 10, 1, 0) });
+                }
+                finally { held[(int)Keys.ShiftKey] = 0; }
+                Assert.True(f.Queue.Items.Single(i => i.Name == "a.mid").Selected);
 
                 ((EventHandler)typeof(QueueView).GetField("ClearRequested", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f.Queue))(f.Queue, EventArgs.Empty);
                 Assert.Empty(f.Queue.Items);
