@@ -85,11 +85,11 @@ namespace YHMidiHumanizer
             GaussRandom rng = new GaussRandom(o.Seed);
             // All generators share rng, so changing their construction order or the order of Next
             // calls changes every result for a given seed.
-            Pink pk = new Pink(rng, 5), pgo = new Pink(rng, 5), pho = new Pink(rng, 5), pso = new Pink(rng, 5), po = new Pink(rng, 5);
-            Pink pdrift = new Pink(rng, 6);
+            Pink kickNoise = new Pink(rng, 5), streamNoise = new Pink(rng, 5), snareNoise = new Pink(rng, 5), ghostNoise = new Pink(rng, 5), cymbalNoise = new Pink(rng, 5);
+            Pink driftNoise = new Pink(rng, 6);
             // Indexed by d.Bar. nbars is the highest bar plus 2, so every note's bar fits.
             double[] drift = new double[nbars + 1];
-            for (int b = 0; b <= nbars; b++) drift[b] = pdrift.Next() * 3.4;
+            for (int b = 0; b <= nbars; b++) drift[b] = driftNoise.Next() * 3.4;
             KitDrift = drift;
 
             // Rule 1 - kick streaks: alternating accents, fast runs pulled down,
@@ -123,7 +123,7 @@ namespace YHMidiHumanizer
                         if (k == n - 1) dev += 2.5;
                     }
                     else dev += Metric(d) * 0.55;
-                    dev += pk.Next() * (n > 1 ? 3.4 : 2.2);
+                    dev += kickNoise.Next() * (n > 1 ? 3.4 : 2.2);
                     // Anchor scales how much shared drift and phrase reach this note in the
                     // velocity step below.
                     if (IsDown(d)) { dev += 2.7; d.Anchor = 0.45; } // downbeats ride the phrase less
@@ -144,7 +144,7 @@ namespace YHMidiHumanizer
                     bool pick = d.ClassId == DrumClass.Hat && OnBeat(d) && !IsDown(d);
                     if (n == 1)
                     {
-                        double dev = (pick ? 6.0 : -2.5) + pgo.Next() * (pick ? 1.1 : 2.6);
+                        double dev = (pick ? 6.0 : -2.5) + streamNoise.Next() * (pick ? 1.1 : 2.6);
                         if (pick) d.Anchor = 0.35;
                         d.Dev = dev;
                         continue;
@@ -160,7 +160,7 @@ namespace YHMidiHumanizer
                     dev2 += Metric(d) * 0.4;
                     if (pick) dev2 += 4.0;
                     if (!trill && k == n - 1 && IsDown(d)) dev2 += 7.0;
-                    dev2 += pgo.Next() * 3.6;
+                    dev2 += streamNoise.Next() * 3.6;
                     d.Dev = dev2;
                 }
             }
@@ -176,12 +176,12 @@ namespace YHMidiHumanizer
                     long gap = n == 1 ? long.MaxValue : (k > 0 ? d.Tick - run[k - 1].Tick : run[1].Tick - d.Tick);
                     if (gap <= ppq / 4 + Tol) { dev += ord == 0 ? 3.0 : -4.0; ord ^= 1; }
                     if (d.ClassId == DrumClass.Crash) dev += 3.0;
-                    dev += po.Next() * 3.0;
+                    dev += cymbalNoise.Next() * 3.0;
                     d.Dev = dev;
                 }
             }
             // Rule 3 - tambourine: metric weight plus noise
-            foreach (DNote d in notes) if (d.ClassId == DrumClass.Tamb) d.Dev = Metric(d) * 0.3 + po.Next() * 2.0;
+            foreach (DNote d in notes) if (d.ClassId == DrumClass.Tamb) d.Dev = Metric(d) * 0.3 + cymbalNoise.Next() * 2.0;
             // Rule 4 - snare, ghost and clap
             foreach (List<DNote> run in Runs(notes, Mask(DrumClass.Snare, DrumClass.Clap, DrumClass.Ghost), ppq * 5 / 8))
             {
@@ -191,9 +191,9 @@ namespace YHMidiHumanizer
                     DNote d = run[k];
                     bool down = IsDown(d);
                     double dev;
-                    if (d.ClassId == DrumClass.Snare) dev = (down ? 5.0 : Metric(d) * 0.3) + pho.Next() * (down ? 2.2 : 5.0);
-                    else if (d.ClassId == DrumClass.Clap) dev = 2.0 + pso.Next() * 4.5;
-                    else dev = (OnBeat(d) ? 4.0 : -6.0) + pso.Next() * 4.0;
+                    if (d.ClassId == DrumClass.Snare) dev = (down ? 5.0 : Metric(d) * 0.3) + snareNoise.Next() * (down ? 2.2 : 5.0);
+                    else if (d.ClassId == DrumClass.Clap) dev = 2.0 + ghostNoise.Next() * 4.5;
+                    else dev = (OnBeat(d) ? 4.0 : -6.0) + ghostNoise.Next() * 4.0;
                     // Runs of four or more fade by up to 2 toward their end, except on downbeats.
                     if (n > 3 && !down) dev -= 2.0 * k / (n - 1);
                     d.Dev = dev;
@@ -287,7 +287,7 @@ namespace YHMidiHumanizer
             // A separate seed offset gives timing its own stream, so timing results don't depend
             // on whether the velocity pass ran.
             GaussRandom rng = new GaussRandom(o.Seed + 12);
-            Pink po = new Pink(rng, 5), pcr = new Pink(rng, 5), pkd = new Pink(rng, 5), pp2 = new Pink(rng, 5), pam = new Pink(rng, 5);
+            Pink kickNoise = new Pink(rng, 5), streamNoise = new Pink(rng, 5), snareNoise = new Pink(rng, 5), ghostNoise = new Pink(rng, 5), cymbalNoise = new Pink(rng, 5);
 
             // Rule 1 - kick streaks: every second hit of a streak sits late
             foreach (List<DNote> run in Runs(notes, Mask(DrumClass.Kick), ppq / 2))
@@ -297,9 +297,9 @@ namespace YHMidiHumanizer
                 {
                     // In multi-hit runs the parity flips on every hit, downbeats included, so the
                     // late hits are fixed by their position in the run.
-                    if (IsDown(d)) d.OffMs = po.Next() * 0.6;
-                    else if (run.Count > 1 && ord == 1) d.OffMs = 1.9 + po.Next() * 0.7;
-                    else d.OffMs = po.Next() * 1.0;
+                    if (IsDown(d)) d.OffMs = kickNoise.Next() * 0.6;
+                    else if (run.Count > 1 && ord == 1) d.OffMs = 1.9 + kickNoise.Next() * 0.7;
+                    else d.OffMs = kickNoise.Next() * 1.0;
                     if (run.Count > 1) ord ^= 1;
                     d.Timed = true;
                 }
@@ -310,19 +310,19 @@ namespace YHMidiHumanizer
                 foreach (DNote d in run)
                 {
                     bool pick = d.ClassId == DrumClass.Hat && OnBeat(d) && !IsDown(d);
-                    if (run.Count == 1 && pick) d.OffMs = 3.4 + pcr.Next() * 0.6;
-                    else if (pick) d.OffMs = 1.9 + pcr.Next() * 1.0;
-                    else d.OffMs = 0.5 + pcr.Next() * 1.4;               // loose streams
+                    if (run.Count == 1 && pick) d.OffMs = 3.4 + streamNoise.Next() * 0.6;
+                    else if (pick) d.OffMs = 1.9 + streamNoise.Next() * 1.0;
+                    else d.OffMs = 0.5 + streamNoise.Next() * 1.4;               // loose streams
                     d.Timed = true;
                 }
             }
             // Rule 3 - cymbals, tambourine, snare, ghost and clap
             foreach (DNote d in notes)
             {
-                if (d.ClassId == DrumClass.Chime || d.ClassId == DrumClass.Crash) { d.OffMs = -0.5 + pam.Next() * 1.2; d.Timed = true; }
-                else if (d.ClassId == DrumClass.Tamb) { d.OffMs = 0.5 + pam.Next() * 1.0; d.Timed = true; }
-                else if (d.ClassId == DrumClass.Snare) { d.OffMs = -1.9 + pkd.Next() * 0.6; d.Timed = true; }
-                else if (d.ClassId == DrumClass.Ghost || d.ClassId == DrumClass.Clap) { d.OffMs = pp2.Next() * (OnBeat(d) ? 1.0 : 1.6); d.Timed = true; }
+                if (d.ClassId == DrumClass.Chime || d.ClassId == DrumClass.Crash) { d.OffMs = -0.5 + cymbalNoise.Next() * 1.2; d.Timed = true; }
+                else if (d.ClassId == DrumClass.Tamb) { d.OffMs = 0.5 + cymbalNoise.Next() * 1.0; d.Timed = true; }
+                else if (d.ClassId == DrumClass.Snare) { d.OffMs = -1.9 + snareNoise.Next() * 0.6; d.Timed = true; }
+                else if (d.ClassId == DrumClass.Ghost || d.ClassId == DrumClass.Clap) { d.OffMs = ghostNoise.Next() * (OnBeat(d) ? 1.0 : 1.6); d.Timed = true; }
             }
         }
 
@@ -871,9 +871,9 @@ namespace YHMidiHumanizer
             // same bars. Otherwise an own field is drawn from this seed's stream.
             if (drift == null || drift.Length < nbars + 1)
             {
-                Pink pk = new Pink(rng, 6);
+                Pink driftNoise = new Pink(rng, 6);
                 drift = new double[nbars + 1];
-                for (int b = 0; b <= nbars; b++) drift[b] = pk.Next() * 3.4;
+                for (int b = 0; b <= nbars; b++) drift[b] = driftNoise.Next() * 3.4;
             }
             Dictionary<long, bool> ticks = new Dictionary<long, bool>();
             foreach (DNote d in kit) if (d.ClassId == DrumClass.Kick) ticks[d.Tick] = true;
