@@ -62,7 +62,7 @@ namespace YHMidiHumanizer
         /// <summary>
         /// Class ids must lie in 0..9; anything else is out of the array's range.
         /// </summary>
-        static bool[] Mask(params int[] cls) { bool[] m = new bool[10]; foreach (int c in cls) m[c] = true; return m; }
+        static bool[] Mask(params int[] cls) { bool[] m = new bool[DrumClass.Names.Length]; foreach (int c in cls) m[c] = true; return m; }
 
         // Streaks: runs of same-class notes within a time gap.
         static List<List<DNote>> Runs(List<DNote> sorted, bool[] mask, long maxGap)
@@ -702,7 +702,7 @@ namespace YHMidiHumanizer
             note = "";
             int[] onsAll = new int[16], onsClass = new int[16];
             bool[][] seen = new bool[16][];
-            for (int c = 0; c < 16; c++) seen[c] = new bool[10];
+            for (int c = 0; c < 16; c++) seen[c] = new bool[DrumClass.Names.Length];
             foreach (Chunk ch in tracks)
                 foreach (MidiEvent e in ch.Events)
                     if (e.Kind == K_ON)
@@ -719,7 +719,7 @@ namespace YHMidiHumanizer
                 // channel is kept, because the comparison is strict.
                 if (onsAll[c] < 8) continue;
                 int classes = 0;
-                for (int k = 1; k < 10; k++) if (seen[c][k]) classes++;
+                for (int k = 1; k < DrumClass.Names.Length; k++) if (seen[c][k]) classes++;
                 double ratio = (double)onsClass[c] / onsAll[c];
                 if (ratio < 0.85 || classes < 3 || !seen[c][DrumClass.Hat] || !seen[c][DrumClass.Kick]) continue;
                 if (ratio > bestRatio) { bestRatio = ratio; cand = c; }

@@ -180,7 +180,7 @@ internal class Knob : Painted {
                 g.FillEllipse(hb, cx - capR, cy - capR, capR * 2, capR * 2);
 
         // pointer
-        double a = (-225 + 270 * t) * Math.PI / 180;
+        double a = (start + sweep * t) * Math.PI / 180;
         float r0i = capR * 0.12f, r1i = capR * 0.78f;
         float cos = (float)Math.Cos(a), sin = (float)Math.Sin(a);
         using (Pen shad = new Pen(Color.FromArgb(150, 0, 0, 0), 3.4f * s) { StartCap = LineCap.Round, EndCap = LineCap.Round })

@@ -11,7 +11,7 @@ namespace YHMidiHumanizer
     internal class FileItem
     {
         public string Path, Name, OutPath, Detail;
-        public int State;            // QueueView: 1 Working, 2 Done, 3 Failed, anything else Queued
+        public int State;            // QueueView.Working, Done or Failed; anything else is Queued
         public bool Selected;
 
         public FileItem(string path)
@@ -100,7 +100,7 @@ namespace YHMidiHumanizer
                 for (int i = 0; i < items.Length; i++)
                 {
                     FileItem it = items[i];
-                    BeginInvoke((MethodInvoker)delegate { it.State = 1; it.Detail = null; Queue.Changed(); });
+                    BeginInvoke((MethodInvoker)delegate { it.State = QueueView.Working; it.Detail = null; Queue.Changed(); });
                     Result r = null;
                     string err = null;
                     try { r = Humanizer.Process(it.Path, o, map); }
@@ -110,12 +110,12 @@ namespace YHMidiHumanizer
                     {
                         if (err == null)
                         {
-                            it.State = 2; it.OutPath = r.OutPath; it.Detail = "→ " + Path.GetFileName(r.OutPath);
+                            it.State = QueueView.Done; it.OutPath = r.OutPath; it.Detail = "→ " + Path.GetFileName(r.OutPath);
                             Report.AddReport(r.Report);
                         }
                         else
                         {
-                            it.State = 3; it.OutPath = null; it.Detail = err;
+                            it.State = QueueView.Failed; it.OutPath = null; it.Detail = err;
                             Report.AddFailure(it.Name, err);
                         }
                         Leds.Value = done;

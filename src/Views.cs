@@ -102,7 +102,7 @@ namespace YHMidiHumanizer {
     /// <summary>
     /// Any other State value draws as Queued.
     /// </summary>
-    const int Working = 1, Done = 2, Failed = 3;
+    public const int Working = 1, Done = 2, Failed = 3;
 
     public List<FileItem> Items = new List<FileItem>();
 

@@ -114,11 +114,11 @@ namespace YHMidiHumanizer.Tests
                 Humanize(f);
 
                 FileItem done = f.Queue.Items[0], failed = f.Queue.Items[1];
-                Assert.Equal(2, done.State);
+                Assert.Equal(QueueView.Done, done.State);
                 Assert.Equal(Path.Combine(dir, "song_humanized.mid"), done.OutPath);
                 Assert.True(File.Exists(done.OutPath));
                 Assert.Contains("song_humanized.mid", done.Detail);
-                Assert.Equal(3, failed.State);
+                Assert.Equal(QueueView.Failed, failed.State);
                 Assert.Equal("not a Standard MIDI file", failed.Detail);
                 string report = f.Report.AllText();
                 Assert.Single(report.Split('\n'), l => l.StartsWith("song.mid  ->  song_humanized.mid"));
@@ -144,7 +144,7 @@ namespace YHMidiHumanizer.Tests
 
                 Assert.Contains("(velocity off)", f.Report.AllText());
                 Assert.DoesNotContain("bass ch2", f.Report.AllText());
-                Assert.Equal(3, f.Queue.Items[1].State);
+                Assert.Equal(QueueView.Failed, f.Queue.Items[1].State);
                 Assert.Equal("no kit found - pick its channel under Channel", f.Queue.Items[1].Detail);
 
                 f.Report.Clear();
