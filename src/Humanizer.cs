@@ -144,9 +144,8 @@ namespace YHMidiHumanizer
                     bool pick = d.ClassId == DrumClass.Hat && OnBeat(d) && !IsDown(d);
                     if (n == 1)
                     {
-                        double dev = (pick ? 6.0 : -2.5) + streamNoise.Next() * (pick ? 1.1 : 2.6);
+                        d.Dev = (pick ? 6.0 : -2.5) + streamNoise.Next() * (pick ? 1.1 : 2.6);
                         if (pick) d.Anchor = 0.35;
-                        d.Dev = dev;
                         continue;
                     }
                     // The first note of a stream takes its gap from the next note. n > 1 here, so
@@ -154,14 +153,14 @@ namespace YHMidiHumanizer
                     long gap = k > 0 ? d.Tick - run[k - 1].Tick : run[1].Tick - d.Tick;
                     // ppq/4 is a sixteenth.
                     double compress = gap <= ppq / 4 + Tol ? 1.0 : 0.5; // fast streams alternate fully, slow ones half
-                    double dev2 = (ord == 0 ? 6.5 : -11.0) * compress; ord ^= 1;
+                    double dev = (ord == 0 ? 6.5 : -11.0) * compress; ord ^= 1;
                     // The ramp rises from -8.5 on the first hit to +8.5 on the last.
-                    if (!trill) dev2 += -8.5 + 17.0 * k / (n - 1);
-                    dev2 += Metric(d) * 0.4;
-                    if (pick) dev2 += 4.0;
-                    if (!trill && k == n - 1 && IsDown(d)) dev2 += 7.0;
-                    dev2 += streamNoise.Next() * 3.6;
-                    d.Dev = dev2;
+                    if (!trill) dev += -8.5 + 17.0 * k / (n - 1);
+                    dev += Metric(d) * 0.4;
+                    if (pick) dev += 4.0;
+                    if (!trill && k == n - 1 && IsDown(d)) dev += 7.0;
+                    dev += streamNoise.Next() * 3.6;
+                    d.Dev = dev;
                 }
             }
             // Rule 2b - crash and chime
@@ -709,8 +708,9 @@ namespace YHMidiHumanizer
                     {
                         onsAll[e.Channel]++;
                         if (map[e.Note] != 0) { onsClass[e.Channel]++; seen[e.Channel][map[e.Note]] = true; }
-                    }  // channel index 9 (GM percussion) wins whenever it has notes; another channel counts as a
-                       // kit only if its notes read as one: mostly mapped onsets, 3+ classes, hat and kick
+                    }
+            // Channel index 9 (GM percussion) wins whenever it has notes; another channel counts as a
+            // kit only if its notes read as one: mostly mapped onsets, 3+ classes, hat and kick.
             if (onsAll[9] > 0) return 9;
             int cand = -1; double bestRatio = 0;
             for (int c = 0; c < 16; c++)

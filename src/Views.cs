@@ -406,8 +406,7 @@ namespace YHMidiHumanizer {
       // heading.
       string[] src = report.Replace("\r\n", "\n").Split(new[] { '\n' });
       bool first = true;
-      foreach (string raw in src) {
-        string line = raw;
+      foreach (string line in src) {
         if (line.Trim().Length == 0) continue;
         if (first) { Add(line, Theme.Text, true); first = false; continue; }
         if (line.TrimStart().StartsWith("PPQ"))
